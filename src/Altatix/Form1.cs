@@ -118,6 +118,14 @@ namespace Altatix
             }
         }
 
+        private void DisposeManagedResources()
+        {
+            if (components != null)
+            {
+                components.Dispose();
+            }
+        }
+
         #region InitializeComponent
         private void InitializeComponent()
         {
@@ -673,6 +681,30 @@ namespace Altatix
             }
         }
 
+        private unsafe void IPConfigbutton_Click(object sender, EventArgs e)
+        {
+            const Boolean cTrue = true;
+            DialogResult Result;
+            if (cTrue == Module1.NbSelectionIsValid(true))
+            {
+                IndicateNotReady("Unit IP Setup", "Starting unit IP setup.");
+                Module1.AddToLog(" -- " + NbListBox.SelectedItem);
+                // The dialog reads the unit's settings through a pointer into the scan's list.
+                fixed (CnbDevice* pSelDev = &Module1.NbList[NbListBox.SelectedIndex])
+                {
+                    using (IpSetup IpDlg = new IpSetup(pSelDev))
+                    {
+                        Result = IpDlg.ShowDialog(this);
+                    }
+                }
+                // After a change the list is rescanned so that it shows the new settings.
+                if (DialogResult.OK == Result)
+                    UpdateDeviceList();
+                else
+                    IndicateReady();
+            }
+        }
+
         private void getPresets_Click(object sender, EventArgs e)
         {
             IndicateNotReady("Preset Transfer", "Preset Transfer in Progress ...");
@@ -719,7 +751,11 @@ namespace Altatix
                     // Process.Start opens the file with whatever program the shell associates with
                     // it. If no program is associated, or the directory is missing, it throws and
                     // the catch below handles it.
-                    Process.Start(Bar);
+                    // Mono opens no document through the shell; there the desktop's xdg-open does.
+                    if (PlatformID.Unix == Environment.OSVersion.Platform)
+                        Process.Start("xdg-open", "\"" + Bar + "\"");
+                    else
+                        Process.Start(Bar);
                 }
                 else
                 {
@@ -749,6 +785,21 @@ namespace Altatix
             }
 
             IndicateReady();
+        }
+
+        private void bReadMe_Click(object sender, EventArgs e)
+        {
+            OpenDocument("*ReadMe*.pdf");
+        }
+
+        private void bManual_Click(object sender, EventArgs e)
+        {
+            OpenDocument("*Manual*.pdf");
+        }
+
+        private void bDirectConnect_Click(object sender, EventArgs e)
+        {
+            OpenDocument("*Direct*Connect*.pdf");
         }
         #endregion Button Controls
 
@@ -858,6 +909,11 @@ namespace Altatix
                                 }
                             }
                         }
+                    }
+                    else
+                    {
+                        // The user has been told what is wrong; Check for Updates stays usable.
+                        IndicateReady();
                     }
                 }
             }

@@ -439,6 +439,63 @@ namespace Altatix
 			return flag2;
 		}
 
+		private unsafe void SetTbBgColor(TextBox hTextBox)
+		{
+			uint num = 0u;
+			hTextBox.BackColor = (this.GetValidIpFromText(hTextBox.Text, &num) ? Color.GreenYellow : Color.Tomato);
+		}
+
+		/// <summary>
+		/// Checks the fields, then sends the name, IP and mask (0 and 0 for DHCP) to the unit
+		/// selected in the main window. The dialog closes with OK once the unit has them, with
+		/// Cancel when it does not answer or the user cancels at a check.
+		/// </summary>
+		private unsafe void ipSetButton_Click(object sender, EventArgs e)
+		{
+			uint num = 0u;
+			uint num2 = 0u;
+			this.NbListIndx = (byte)F1.hNbListBox.SelectedIndex;
+			if (!this.GetValidIpFromText(this.IpAddress.Text, &num))
+			{
+				if (this.PutUpErrorBox("The IP address is not valid.\r\n\nEntered IP: " + this.IpAddress.Text))
+				{
+					this.DialogResult = DialogResult.Cancel;
+				}
+			}
+			else if (!this.GetValidIpFromText(this.IpMask.Text, &num2))
+			{
+				if (this.PutUpErrorBox("The IP mask is not valid.\r\n\nEntered Mask: " + this.IpMask.Text))
+				{
+					this.DialogResult = DialogResult.Cancel;
+				}
+			}
+			else if (17 < this.UnitName.Text.Length)
+			{
+				if (this.PutUpErrorBox("The unit name may have at most 17 characters.\r\n\nEntered Name: " + this.UnitName.Text))
+				{
+					this.DialogResult = DialogResult.Cancel;
+				}
+			}
+			else if (this.IPUseDhcp.Checked || this.AdditionalIpValidChecksOk(num, num2))
+			{
+				if (this.IPUseDhcp.Checked)
+				{
+					num = 0u;
+					num2 = 0u;
+				}
+				// The unit takes the addresses as numbers, so they are swapped back from network order.
+				if (Module1.SetUnitConfig((int)this.NbListIndx, this.UnitName.Text, (uint)IPAddress.NetworkToHostOrder((int)num), (uint)IPAddress.NetworkToHostOrder((int)num2)))
+				{
+					MessageBox.Show("The unit did not take the new settings.\r\nSee the log for details.", "Unit IP Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+					this.DialogResult = DialogResult.Cancel;
+				}
+				else
+				{
+					this.DialogResult = DialogResult.OK;
+				}
+			}
+		}
+
 		private void IpSetup_Shown(object sender, EventArgs e)
 		{
 			// Pending messages are processed first so the colours are applied after the form has
