@@ -454,24 +454,23 @@ namespace Altatix
 		{
 			uint num = 0u;
 			uint num2 = 0u;
+			string text = null;
 			this.NbListIndx = (byte)F1.hNbListBox.SelectedIndex;
 			if (!this.GetValidIpFromText(this.IpAddress.Text, &num))
 			{
-				if (this.PutUpErrorBox("The IP address is not valid.\r\n\nEntered IP: " + this.IpAddress.Text))
-				{
-					this.DialogResult = DialogResult.Cancel;
-				}
+				text = "The IP address is not valid.\r\n\nEntered IP: " + this.IpAddress.Text;
 			}
 			else if (!this.GetValidIpFromText(this.IpMask.Text, &num2))
 			{
-				if (this.PutUpErrorBox("The IP mask is not valid.\r\n\nEntered Mask: " + this.IpMask.Text))
-				{
-					this.DialogResult = DialogResult.Cancel;
-				}
+				text = "The IP mask is not valid.\r\n\nEntered Mask: " + this.IpMask.Text;
 			}
 			else if (17 < this.UnitName.Text.Length)
 			{
-				if (this.PutUpErrorBox("The unit name may have at most 17 characters.\r\n\nEntered Name: " + this.UnitName.Text))
+				text = "The unit name may have at most 17 characters.\r\n\nEntered Name: " + this.UnitName.Text;
+			}
+			if (null != text)
+			{
+				if (this.PutUpErrorBox(text))
 				{
 					this.DialogResult = DialogResult.Cancel;
 				}
