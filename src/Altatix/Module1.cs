@@ -112,7 +112,13 @@ namespace Altatix
 
         public static string GetIpStringWithHex(IPAddress Ip)
         {
-            return Ip.ToString() + " (0x" + ((uint)IPAddress.NetworkToHostOrder((int)Ip.Address)).ToString("X8") + ")";
+            return Ip.ToString() + " (0x" + HostNumber(Ip).ToString("X8") + ")";
+        }
+
+        // An IPv4 address as a number: 192.168.1.10 = 0xC0A8010A.
+        private static uint HostNumber(IPAddress Ip)
+        {
+            return (uint)IPAddress.NetworkToHostOrder((int)Ip.Address);
         }
         #endregion Startup and Log
 
@@ -420,8 +426,8 @@ namespace Altatix
         {
             for (uint i = 0; i < Cadapter.numAdapters; i++)
             {
-                uint Adapter = (uint)IPAddress.NetworkToHostOrder((int)IPAddress.Parse(Cadapter.hAdapterList[i].hIp).Address);
-                uint Mask = (uint)IPAddress.NetworkToHostOrder((int)IPAddress.Parse(Cadapter.hAdapterList[i].hMask).Address);
+                uint Adapter = HostNumber(IPAddress.Parse(Cadapter.hAdapterList[i].hIp));
+                uint Mask = HostNumber(IPAddress.Parse(Cadapter.hAdapterList[i].hMask));
                 if ((Adapter & Mask) == (Ip & Mask))
                     return true;
             }
