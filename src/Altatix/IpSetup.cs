@@ -31,11 +31,11 @@ namespace Altatix
 				this.UnitName.BackColor = Color.GreenYellow;
 				this.IpAddress.BackColor = Color.GreenYellow;
 				this.IpMask.BackColor = Color.GreenYellow;
-				this.UnitName.Text = Module1.rs(pSelDev);
+				this.UnitName.Text = Module1.GetUnitName(pSelDev);
 				// The device values are swapped with HostToNetworkOrder before building IPAddress,
 				// which lets ToString show them in dotted order.
-				IPAddress iPAddress = new IPAddress((long)((ulong)((uint)IPAddress.HostToNetworkOrder((int)Module1.ro(pSelDev)))));
-				IPAddress iPAddress2 = new IPAddress((long)((ulong)((uint)IPAddress.HostToNetworkOrder((int)Module1.rp(pSelDev)))));
+				IPAddress iPAddress = new IPAddress((long)((ulong)((uint)IPAddress.HostToNetworkOrder((int)Module1.GetUnitIp(pSelDev)))));
+				IPAddress iPAddress2 = new IPAddress((long)((ulong)((uint)IPAddress.HostToNetworkOrder((int)Module1.GetUnitMask(pSelDev)))));
 				if (0L == iPAddress.Address)
 				{
 					this.IpAddress.Text = "0.0.0.0";

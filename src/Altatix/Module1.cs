@@ -347,20 +347,20 @@ namespace Altatix
 
         private static string IpString(uint Ip)
         {
-            return new IPAddress((long)(uint)IPAddress.HostToNetworkOrder((int)Ip)).ToString();
+            return new IPAddress((uint)IPAddress.HostToNetworkOrder((int)Ip)).ToString();
         }
 
-        public static unsafe string rs(CnbDevice* pDev)
+        public static unsafe string GetUnitName(CnbDevice* pDev)
         {
             return Encoding.ASCII.GetString(pDev->Name, 18).TrimEnd('\0');
         }
 
-        public static unsafe uint ro(CnbDevice* pDev)
+        public static unsafe uint GetUnitIp(CnbDevice* pDev)
         {
             return pDev->Ip;
         }
 
-        public static unsafe uint rp(CnbDevice* pDev)
+        public static unsafe uint GetUnitMask(CnbDevice* pDev)
         {
             return pDev->Mask;
         }
@@ -403,12 +403,12 @@ namespace Altatix
             foreach (CnbDevice Unit in Found)
             {
                 CnbDevice Dev = Unit;
-                string Line = string.Format("{0,-18}{1,-16}{2,-16}{3} {4,5} {5,5}", rs(&Dev), 0 == Dev.Ip ? "DHCP" : IpString(Dev.Ip)
+                string Line = string.Format("{0,-18}{1,-16}{2,-16}{3} {4,5} {5,5}", GetUnitName(&Dev), 0 == Dev.Ip ? "DHCP" : IpString(Dev.Ip)
                                           , IpString(Dev.Mask), BitConverter.ToString(MacOf(Dev)), GetVersionString(Dev.NbVersion), GetVersionString(Dev.MainVersion));
                 F1.hNbListBox.Items.Add(Line);
                 AddToLog(" - " + Line);
                 if ((0 != Dev.Ip) && !InAdapterSubnet(Dev.Ip)
-                    && (DialogResult.Cancel == MessageBox.Show("The unit " + rs(&Dev) + " has the IP address " + IpString(Dev.Ip) + ",\r\n"
+                    && (DialogResult.Cancel == MessageBox.Show("The unit " + GetUnitName(&Dev) + " has the IP address " + IpString(Dev.Ip) + ",\r\n"
                                                             + "which lies in the subnet of no network adapter in this computer.\r\n"
                                                             + "Use Configure IP to give it an address in your network.\r\n\n"
                                                             + "Press OK to continue.\r\n"
@@ -472,7 +472,7 @@ namespace Altatix
             if (!NbSelectionIsValid(true))
                 return;
             CnbDevice Dev = NbList[F1.hNbListBox.SelectedIndex];
-            F1.hSavePresetsDlg.FileName = rs(&Dev) + " Presets.S19";
+            F1.hSavePresetsDlg.FileName = GetUnitName(&Dev) + " Presets.S19";
             if (DialogResult.OK != F1.hSavePresetsDlg.ShowDialog(F1.hF1))
                 AddToLog(" - No file was chosen; nothing was transferred.");
             else if (GetPresets(F1.hNbListBox.SelectedIndex, F1.hSavePresetsDlg.FileName))
@@ -518,7 +518,7 @@ namespace Altatix
             }
             using (StreamWriter Writer = new StreamWriter(FileName))
             {
-                WriteS19Record(Writer, 0, 0, Encoding.ASCII.GetBytes(rs(&Dev)));
+                WriteS19Record(Writer, 0, 0, Encoding.ASCII.GetBytes(GetUnitName(&Dev)));
                 for (int Offset = 0; Offset < Presets.Count; Offset += 32)
                     WriteS19Record(Writer, 1, (uint)Offset, Presets.Skip(Offset).Take(32).ToArray());
                 WriteS19Record(Writer, 9, 0, new byte[0]);
