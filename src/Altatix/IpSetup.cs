@@ -4,8 +4,6 @@ namespace Altatix
 	using System.ComponentModel;
 	using System.Drawing;
 	using System.Net;
-	using System.Runtime.ExceptionServices;
-	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 
 	public partial class IpSetup : Form
@@ -24,7 +22,7 @@ namespace Altatix
 
 		public unsafe IpSetup(CnbDevice* pSelDev)
 		{
-			bool flag = false;
+			bool KeepMyWindow = false;
 			try
 			{
 				this.InitializeComponent();
@@ -34,9 +32,9 @@ namespace Altatix
 				this.UnitName.Text = Module1.GetUnitName(pSelDev);
 				// The device values are swapped with HostToNetworkOrder before building IPAddress,
 				// which lets ToString show them in dotted order.
-				IPAddress iPAddress = new IPAddress((long)((ulong)((uint)IPAddress.HostToNetworkOrder((int)Module1.GetUnitIp(pSelDev)))));
-				IPAddress iPAddress2 = new IPAddress((long)((ulong)((uint)IPAddress.HostToNetworkOrder((int)Module1.GetUnitMask(pSelDev)))));
-				if (0L == iPAddress.Address)
+				IPAddress UnitIp = new IPAddress((uint)IPAddress.HostToNetworkOrder((int)Module1.GetUnitIp(pSelDev)));
+				IPAddress UnitMask = new IPAddress((uint)IPAddress.HostToNetworkOrder((int)Module1.GetUnitMask(pSelDev)));
+				if (0L == UnitIp.Address)
 				{
 					this.IpAddress.Text = "0.0.0.0";
 					this.IpAddress.Enabled = false;
@@ -46,36 +44,35 @@ namespace Altatix
 					this.IpMask.Update();
 					this.IPUseDhcp.Checked = true;
 					this.IPUseDhcp.Update();
-					flag = true;
+					KeepMyWindow = true;
 				}
 				else
 				{
 					this.IPUseDhcp.Checked = false;
 					this.IPUseDhcp.Update();
-					this.IpAddress.Text = iPAddress.ToString();
+					this.IpAddress.Text = UnitIp.ToString();
 					this.IpAddress.Enabled = true;
 					this.IpAddress.Update();
-					this.IpMask.Text = iPAddress2.ToString();
+					this.IpMask.Text = UnitMask.ToString();
 					this.IpMask.Enabled = true;
 					this.IpMask.Update();
-					flag = true;
+					KeepMyWindow = true;
 				}
 			}
 			finally
 			{
 				// If anything above throws, the partly built form is disposed before the exception
 				// leaves the constructor.
-				if (!flag)
+				if (!KeepMyWindow)
 				{
 					base.Dispose(true);
 				}
 			}
 		}
 
-		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool flag)
+		protected override void Dispose(bool disposing)
 		{
-			if (flag)
+			if (disposing)
 			{
 				try
 				{
@@ -94,10 +91,9 @@ namespace Altatix
 
 		private void DisposeComponents()
 		{
-			Container container = this.components;
-			if (container != null)
+			if (this.components != null)
 			{
-				container.Dispose();
+				this.components.Dispose();
 			}
 		}
 
@@ -204,44 +200,38 @@ namespace Altatix
 			base.PerformLayout();
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private unsafe bool GetValidIpFromText(string IpText, uint* pRetIp)
 		{
-			bool flag = true;
-			bool flag2 = true;
-			IPAddress iPAddress = null;
+			const bool cTrue = true;
+			bool IsValid = true;
+			IPAddress Address = null;
 			try
 			{
-				string[] array = IpText.Split(new char[]
-				{
-					'.'
-				});
 				// IPAddress.Parse accepts short forms such as "10.1", so the part count is checked
 				// separately.
-				if (4 != array.Length)
+				if (4 != IpText.Split('.').Length)
 				{
-					flag2 = false;
+					IsValid = false;
 				}
-				iPAddress = IPAddress.Parse(IpText);
+				Address = IPAddress.Parse(IpText);
 			}
 			catch (Exception)
 			{
-				flag2 = false;
+				IsValid = false;
 			}
-			// flag2 can only be true here if Parse succeeded, so iPAddress is not null below.
-			if (flag == flag2)
+			// IsValid can only be true here if Parse succeeded, so Address is not null below.
+			if (cTrue == IsValid)
 			{
-				IPAddress iPAddress2 = new IPAddress(4294967295L);
-				if (iPAddress.Equals(iPAddress2))
+				if (Address.Equals(IPAddress.Broadcast))
 				{
-					flag2 = false;
+					IsValid = false;
 				}
 				else
 				{
-					*pRetIp = (uint)iPAddress.Address;
+					*pRetIp = (uint)Address.Address;
 				}
 			}
-			return flag2;
+			return IsValid;
 		}
 
 		private void IpAddress_TextChanged(object sender, EventArgs e)
@@ -272,10 +262,10 @@ namespace Altatix
 		/// </summary>
 		private void IPUseDhcp_CheckedChanged(object sender, EventArgs e)
 		{
-			bool flag = true;
+			const bool cTrue = true;
 			this.SetTbBgColor(this.IpAddress);
 			this.SetTbBgColor(this.IpMask);
-			if (flag == this.IPUseDhcp.Checked)
+			if (cTrue == this.IPUseDhcp.Checked)
 			{
 				this.IpAddress.Text = "0.0.0.0";
 				this.IpAddress.Enabled = false;
@@ -291,13 +281,12 @@ namespace Altatix
 			this.IpMask.Update();
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool PutUpErrorBox(string hErrorString)
 		{
 			// Returns true when the user chooses Cancel instead of Retry.
-			DialogResult dialogResult = MessageBox.Show(hErrorString.ToString(), "Field Correction Needed", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand);
+			DialogResult Result = MessageBox.Show(hErrorString, "Field Correction Needed", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand);
 			base.Update();
-			return DialogResult.Cancel == dialogResult;
+			return DialogResult.Cancel == Result;
 		}
 
 		/// <summary>
@@ -307,142 +296,131 @@ namespace Altatix
 		/// passes or the user picks Ignore on the subnet warning; Cancel or Abort also sets
 		/// DialogResult to Cancel.
 		/// </summary>
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool AdditionalIpValidChecksOk(uint ThisIp, uint ThisMask)
 		{
-			bool flag = true;
-			bool flag2 = true;
-			uint num = ~ThisMask;
-			uint num2 = num & ThisIp;
-			uint num3 = ThisIp & ThisMask;
-			bool flag3 = false;
-			uint num4 = 2147483648u;
-			uint num5 = (uint)IPAddress.HostToNetworkOrder((int)ThisMask);
-			uint num6 = 0u;
-			while (num6 < 32u)
+			const bool cTrue = true;
+			bool ChecksOk = true;
+			uint HostMask = ~ThisMask;
+			uint HostId = HostMask & ThisIp;
+			uint NetworkPrefix = ThisIp & ThisMask;
+			bool FoundZeroBit = false;
+			uint Bit = 0x80000000u;
+			uint MaskBits = (uint)IPAddress.HostToNetworkOrder((int)ThisMask);
+			uint BitIndex = 0u;
+			while (BitIndex < 32u)
 			{
-				uint num7 = num5 & num4;
-				if (!flag3)
+				uint MaskBit = MaskBits & Bit;
+				if (!FoundZeroBit)
 				{
-					if (0u == num7)
+					if (0u == MaskBit)
 					{
-						flag3 = true;
+						FoundZeroBit = true;
 					}
 				}
-				else if (0u != num7)
+				else if (0u != MaskBit)
 				{
-					flag2 = false;
+					ChecksOk = false;
 				}
-				num4 >>= 1;
-				num6 += 1u;
+				Bit >>= 1;
+				BitIndex += 1u;
 			}
-			if (!flag2)
+			if (!ChecksOk)
 			{
-				IPAddress iPAddress = new IPAddress((long)ThisMask);
-				if (DialogResult.Retry != MessageBox.Show("The mask you have entered does not result in a binary representation\r\nwith a contiguous series of ones followed by a contiguous series\r\nof zeros.\r\n\nEntered Mask: " + Module1.GetIpStringWithHex(iPAddress) + "\r\n\nPress Retry to enter a different mask or Cancel to\r\nreturn to the main screen.", "Non Contiguous Mask", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
+				if (DialogResult.Retry != MessageBox.Show("The mask you have entered does not result in a binary representation\r\nwith a contiguous series of ones followed by a contiguous series\r\nof zeros.\r\n\nEntered Mask: " + Module1.GetIpStringWithHex(new IPAddress(ThisMask)) + "\r\n\nPress Retry to enter a different mask or Cancel to\r\nreturn to the main screen.", "Non Contiguous Mask", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
 				{
-					flag2 = false;
+					ChecksOk = false;
 					this.DialogResult = DialogResult.Cancel;
 				}
 			}
-			else if (flag == flag2)
+			else if (cTrue == ChecksOk)
 			{
-				uint num8 = ThisIp & 255u;
-				if (1u > num8 || 223u < num8)
+				uint FirstOctet = ThisIp & 255u;
+				if (1u > FirstOctet || 223u < FirstOctet)
 				{
-					flag2 = false;
-					IPAddress iPAddress2 = new IPAddress((long)ThisIp);
-					if (DialogResult.Retry != MessageBox.Show("The first octet in the IP address must be between\r\n1 and 223 inclusive.\r\n\nEntered IP: " + Module1.GetIpStringWithHex(iPAddress2) + "\r\n\nPress Retry to enter a different IP address\r\nor Cancel to return to the main screen.", "Invalid First Octet", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
+					ChecksOk = false;
+					if (DialogResult.Retry != MessageBox.Show("The first octet in the IP address must be between\r\n1 and 223 inclusive.\r\n\nEntered IP: " + Module1.GetIpStringWithHex(new IPAddress(ThisIp)) + "\r\n\nPress Retry to enter a different IP address\r\nor Cancel to return to the main screen.", "Invalid First Octet", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
 					{
-						flag2 = false;
+						ChecksOk = false;
 						this.DialogResult = DialogResult.Cancel;
 					}
 				}
-				else if (0u == num3 || num3 == ThisMask)
+				else if (0u == NetworkPrefix || NetworkPrefix == ThisMask)
 				{
-					flag2 = false;
-					IPAddress iPAddress3 = new IPAddress((long)num3);
-					if (DialogResult.Retry != MessageBox.Show("The network prefix (a combination of the mask and IP\r\nyou have entered) has a binary representation that\r\nis all ones or all zeros.\r\n\nNetwork Prefix: " + Module1.GetIpStringWithHex(iPAddress3) + "\r\n\nPress Retry to enter a different IP address or mask\r\nor press Cancel to return to the main screen.", "Invalid Network Prefix", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
+					ChecksOk = false;
+					if (DialogResult.Retry != MessageBox.Show("The network prefix (a combination of the mask and IP\r\nyou have entered) has a binary representation that\r\nis all ones or all zeros.\r\n\nNetwork Prefix: " + Module1.GetIpStringWithHex(new IPAddress(NetworkPrefix)) + "\r\n\nPress Retry to enter a different IP address or mask\r\nor press Cancel to return to the main screen.", "Invalid Network Prefix", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
 					{
-						flag2 = false;
+						ChecksOk = false;
 						this.DialogResult = DialogResult.Cancel;
 					}
 				}
-				else if (0u == num2 || num2 == num)
+				else if (0u == HostId || HostId == HostMask)
 				{
-					flag2 = false;
-					IPAddress iPAddress4 = new IPAddress((long)num2);
-					if (DialogResult.Retry != MessageBox.Show("The host identifier (a result of the mask and IP\r\nyou have entered) has a binary representation that\r\nis all ones or all zeros.\r\n\nHost Identifier: " + Module1.GetIpStringWithHex(iPAddress4) + "\r\n\nPress Retry to enter a different IP address or mask\r\nor press Cancel to return to the main screen.", "Invalid Host Identifier", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
+					ChecksOk = false;
+					if (DialogResult.Retry != MessageBox.Show("The host identifier (a result of the mask and IP\r\nyou have entered) has a binary representation that\r\nis all ones or all zeros.\r\n\nHost Identifier: " + Module1.GetIpStringWithHex(new IPAddress(HostId)) + "\r\n\nPress Retry to enter a different IP address or mask\r\nor press Cancel to return to the main screen.", "Invalid Host Identifier", MessageBoxButtons.RetryCancel, MessageBoxIcon.Hand))
 					{
-						flag2 = false;
+						ChecksOk = false;
 						this.DialogResult = DialogResult.Cancel;
 					}
 				}
 				else
 				{
-					bool flag4 = false;
-					byte b = 0;
+					bool SubnetMatched = false;
+					byte AdapterIndex = 0;
 					if (0u < Cadapter.numAdapters)
 					{
 						do
 						{
 							// Adapters with no address are skipped. The adapter address and mask
-							// are combined in the same network order as num3, so the two prefixes
-							// can be compared directly.
-							if (null != Cadapter.hAdapterList[(int)b].hIp)
+							// are combined in the same network order as NetworkPrefix, so the two
+							// prefixes can be compared directly.
+							if (null != Cadapter.hAdapterList[AdapterIndex].hIp)
 							{
-								IPAddress iPAddress5 = IPAddress.Parse(Cadapter.hAdapterList[(int)b].hIp);
-								IPAddress iPAddress6 = IPAddress.Parse(Cadapter.hAdapterList[(int)b].hMask);
-								uint addr = (uint)iPAddress5.Address;
-								if ((int)((uint)iPAddress6.Address & addr) == (int)num3)
+								uint AdapterIp = (uint)IPAddress.Parse(Cadapter.hAdapterList[AdapterIndex].hIp).Address;
+								uint AdapterMask = (uint)IPAddress.Parse(Cadapter.hAdapterList[AdapterIndex].hMask).Address;
+								if ((AdapterMask & AdapterIp) == NetworkPrefix)
 								{
-									flag4 = true;
+									SubnetMatched = true;
 								}
 							}
 							// The counter is a byte, so only the first 256 adapters can be
 							// checked.
-							b = (byte)((uint)b + 1u);
+							AdapterIndex++;
 						}
-						while (Cadapter.numAdapters > (uint)b);
+						while (Cadapter.numAdapters > AdapterIndex);
 					}
-					if (!flag4)
+					if (!SubnetMatched)
 					{
-						IPAddress iPAddress7 = new IPAddress((long)ThisIp);
-						IPAddress iPAddress8 = new IPAddress((long)ThisMask);
-						IPAddress iPAddress9 = new IPAddress((long)num3);
-						switch (MessageBox.Show(string.Concat(new string[]
-						{
-							"The combination of network IP address and mask you have entered\r\ndoes not match the network prefix (subnet) of any network adapter\r\nin this computer.  As a result you may lose contact with the unit.\r\n\nIP Address: ",
-							Module1.GetIpStringWithHex(iPAddress7),
-							"\r\nNetwork Mask: ",
-							Module1.GetIpStringWithHex(iPAddress8),
-							"\r\nNetwork Prefix: ",
-							Module1.GetIpStringWithHex(iPAddress9),
-							"\r\n\nPress Abort to return to the main screen.\r\nPress Retry to enter a different IP and mask.\r\nPress Ignore to accept the entry and continue despite this warning."
-						}), "Network Prefix Mismatch", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation))
+						switch (MessageBox.Show("The combination of network IP address and mask you have entered\r\ndoes not match the network prefix (subnet) of any network adapter\r\nin this computer.  As a result you may lose contact with the unit.\r\n\nIP Address: "
+							+ Module1.GetIpStringWithHex(new IPAddress(ThisIp))
+							+ "\r\nNetwork Mask: "
+							+ Module1.GetIpStringWithHex(new IPAddress(ThisMask))
+							+ "\r\nNetwork Prefix: "
+							+ Module1.GetIpStringWithHex(new IPAddress(NetworkPrefix))
+							+ "\r\n\nPress Abort to return to the main screen.\r\nPress Retry to enter a different IP and mask.\r\nPress Ignore to accept the entry and continue despite this warning."
+							, "Network Prefix Mismatch", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation))
 						{
 						case DialogResult.Abort:
-							flag2 = false;
+							ChecksOk = false;
 							this.DialogResult = DialogResult.Cancel;
 							break;
 						case DialogResult.Ignore:
-							flag2 = true;
+							ChecksOk = true;
 							break;
 						// Retry, or any other result, keeps the dialog open without cancelling it.
 						default:
-							flag2 = false;
+							ChecksOk = false;
 							break;
 						}
 					}
 				}
 			}
-			return flag2;
+			return ChecksOk;
 		}
 
 		private unsafe void SetTbBgColor(TextBox hTextBox)
 		{
-			uint num = 0u;
-			hTextBox.BackColor = (this.GetValidIpFromText(hTextBox.Text, &num) ? Color.GreenYellow : Color.Tomato);
+			uint Ip = 0u;
+			hTextBox.BackColor = (this.GetValidIpFromText(hTextBox.Text, &Ip) ? Color.GreenYellow : Color.Tomato);
 		}
 
 		/// <summary>
@@ -452,38 +430,38 @@ namespace Altatix
 		/// </summary>
 		private unsafe void ipSetButton_Click(object sender, EventArgs e)
 		{
-			uint num = 0u;
-			uint num2 = 0u;
-			string text = null;
+			uint Ip = 0u;
+			uint Mask = 0u;
+			string ErrorText = null;
 			this.NbListIndx = (byte)F1.hNbListBox.SelectedIndex;
-			if (!this.GetValidIpFromText(this.IpAddress.Text, &num))
+			if (!this.GetValidIpFromText(this.IpAddress.Text, &Ip))
 			{
-				text = "The IP address is not valid.\r\n\nEntered IP: " + this.IpAddress.Text;
+				ErrorText = "The IP address is not valid.\r\n\nEntered IP: " + this.IpAddress.Text;
 			}
-			else if (!this.GetValidIpFromText(this.IpMask.Text, &num2))
+			else if (!this.GetValidIpFromText(this.IpMask.Text, &Mask))
 			{
-				text = "The IP mask is not valid.\r\n\nEntered Mask: " + this.IpMask.Text;
+				ErrorText = "The IP mask is not valid.\r\n\nEntered Mask: " + this.IpMask.Text;
 			}
 			else if (17 < this.UnitName.Text.Length)
 			{
-				text = "The unit name may have at most 17 characters.\r\n\nEntered Name: " + this.UnitName.Text;
+				ErrorText = "The unit name may have at most 17 characters.\r\n\nEntered Name: " + this.UnitName.Text;
 			}
-			if (null != text)
+			if (null != ErrorText)
 			{
-				if (this.PutUpErrorBox(text))
+				if (this.PutUpErrorBox(ErrorText))
 				{
 					this.DialogResult = DialogResult.Cancel;
 				}
 			}
-			else if (this.IPUseDhcp.Checked || this.AdditionalIpValidChecksOk(num, num2))
+			else if (this.IPUseDhcp.Checked || this.AdditionalIpValidChecksOk(Ip, Mask))
 			{
 				if (this.IPUseDhcp.Checked)
 				{
-					num = 0u;
-					num2 = 0u;
+					Ip = 0u;
+					Mask = 0u;
 				}
 				// The unit takes the addresses as numbers, so they are swapped back from network order.
-				if (Module1.SetUnitConfig((int)this.NbListIndx, this.UnitName.Text, (uint)IPAddress.NetworkToHostOrder((int)num), (uint)IPAddress.NetworkToHostOrder((int)num2)))
+				if (Module1.SetUnitConfig(this.NbListIndx, this.UnitName.Text, (uint)IPAddress.NetworkToHostOrder((int)Ip), (uint)IPAddress.NetworkToHostOrder((int)Mask)))
 				{
 					MessageBox.Show("The unit did not take the new settings.\r\nSee the log for details.", "Unit IP Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					this.DialogResult = DialogResult.Cancel;
