@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.IO;
-using Altatix;
 
 namespace Altatix
 {
@@ -598,7 +597,6 @@ namespace Altatix
             IndicateNotReady("Searching ...", "Searching for Ralvoria products ... ");
             Boolean Cancelled = Module1.FindSystemsAndLogInfo();
 
-            Cursor currentCursor = Cursor;
             Cursor.Current = Cursors.Default;
 
             // Unit buttons are enabled only when the scan was not cancelled and found at least one
@@ -672,9 +670,8 @@ namespace Altatix
                 IndicateNotReady("Unit Update", "Starting unit update.");
                 Module1.AddToLog(" -- " + NbListBox.SelectedItem);
 
-                // The expression is just rbUpdateAll.Checked: true rewrites every file, false
-                // updates only outdated ones.
-                Module1.UpdateUnit((cTrue == rbUpdateAll.Checked ? (byte)1 : (byte)0) != 0);
+                // True rewrites every file, false updates only outdated ones.
+                Module1.UpdateUnit(rbUpdateAll.Checked);
                 // The list is rescanned after an update, and UpdateDeviceList ends with
                 // IndicateReady, which restores the controls disabled above.
                 UpdateDeviceList();
@@ -721,41 +718,39 @@ namespace Altatix
 
         private void CheckForUpdatesButton_Click(object sender, EventArgs e)
         {
-            const Boolean cTrue = true;
             IndicateNotReady("Checking for updates", "Checking Ralvoria FTP site for Updates");
             // The same radio buttons control both this host-side check and the unit update.
-            Module1.CheckForFileUpdates(((cTrue == rbUpdateAll.Checked) ? (byte)1 : (byte)0) != 0);
+            Module1.CheckForFileUpdates(rbUpdateAll.Checked);
             IndicateReady();
         }
 
         private void OpenDocument(string PartialFileName)
         {
             const Boolean cTrue = true;
-            string[] Foo = null;
-            string Bar = null;
+            string[] Files = null;
+            string FilePath = null;
             Boolean Error;
 
             Error = false;
-            Bar = null;
             IndicateNotReady("Opening PDF File...", "Attempting to open the pdf file with Adobe Acrobat Reader.");
             try
             {
                 // PartialFileName is a Directory.GetFiles search pattern and may hold wildcards.
                 // The order of the matches is not guaranteed, so when several files match, which
                 // one opens is unspecified.
-                Foo = Directory.GetFiles(F1.hDocumentationDirectory, PartialFileName);
-                if (0 != Foo.Length)
+                Files = Directory.GetFiles(F1.hDocumentationDirectory, PartialFileName);
+                if (0 != Files.Length)
                 {
-                    Bar = Foo[0];
-                    Module1.AddToLog(" - File Path: " + Bar);
+                    FilePath = Files[0];
+                    Module1.AddToLog(" - File Path: " + FilePath);
                     // Process.Start opens the file with whatever program the shell associates with
                     // it. If no program is associated, or the directory is missing, it throws and
                     // the catch below handles it.
                     // Mono opens no document through the shell; there the desktop's xdg-open does.
                     if (PlatformID.Unix == Environment.OSVersion.Platform)
-                        Process.Start("xdg-open", "\"" + Bar + "\"");
+                        Process.Start("xdg-open", "\"" + FilePath + "\"");
                     else
-                        Process.Start(Bar);
+                        Process.Start(FilePath);
                 }
                 else
                 {
@@ -835,8 +830,8 @@ namespace Altatix
                     // Check Local Files              
                     Refreshbutton.Text = "Refresh";
                     Refreshbutton.Update(); 
-                    bool ValidatedFileStructure = Module1.ValidateProgrammingFilesUi();
-                    if ( false == ValidatedFileStructure)
+                    bool FileStructureError = Module1.ValidateProgrammingFilesUi();
+                    if ( false == FileStructureError)
                     {
                         if (DialogResult.OK != MessageBox.Show("Please make sure all devices and network adapters\r\n"
                                                              + "are connected and turned on.\r\n\n"
@@ -880,11 +875,11 @@ namespace Altatix
                                 Process[] Others = Process.GetProcesses();
                                 Module1.AddToLog("");
                                 Module1.AddToLog("Logging other applications running:");
-                                int Fooi;
+                                int Index;
                                 Process App;                                
-                                for (Fooi = 0; Fooi < Others.Length; Fooi++)
+                                for (Index = 0; Index < Others.Length; Index++)
                                 {
-                                    App = Others[Fooi];
+                                    App = Others[Index];
                                     // Processes with no main window, such as services and
                                     // background tasks, have an empty title and are not logged.
                                     if (!string.IsNullOrEmpty(App.MainWindowTitle))  
@@ -927,7 +922,6 @@ namespace Altatix
             Module1.AddToLog("Ready.");
             tsStatus.Text = "Ready.";
             tsStatus.Update();
-            Cursor currentCursor = Cursor;
             Cursor.Current = Cursors.Default;
 
             tbGreen.BackColor = F1.MyGreen;
@@ -956,7 +950,6 @@ namespace Altatix
                 tsStatus.Text = hStatusBarText;
             tbGreen.BackColor = F1.MyDarkGreen;
             tbRed.BackColor = F1.MyRed;
-            Cursor currentCursor = Cursor;
             // The wait cursor stays until IndicateReady resets it, so every IndicateNotReady call
             // needs a matching IndicateReady.
             Cursor.Current = Cursors.WaitCursor;            
